@@ -112,7 +112,7 @@ class FentatraInstaller : Form
         var d = AppDomain.CurrentDomain.BaseDirectory;
         // BaseDirectory ends with a separator, so it is trimmed. The registry value is returned as
         // stored.
-        if (File.Exists(Path.Combine(d, "Wow.exe"))) return d.TrimEnd('\\');
+        if (File.Exists(Path.Combine(d, "Wow.exe"))) return d.TrimEnd(Path.DirectorySeparatorChar);
         try
         {
             using (var k = Registry.CurrentUser.OpenSubKey(RegKey))
@@ -219,8 +219,8 @@ class FentatraInstaller : Form
 
     void OnBtn(string h)
     {
-        if (h == "web") { Process.Start("https://gamerealm.example/"); return; }
-        if (h == "sup") { Process.Start("https://discord.gg/INVITE_CODE"); return; }
+        if (h == "web") { Browse("https://gamerealm.example/"); return; }
+        if (h == "sup") { Browse("https://discord.gg/INVITE_CODE"); return; }
         if (h == "opt" && !busy)
         {
             var fb = new FolderBrowserDialog
@@ -247,6 +247,12 @@ class FentatraInstaller : Form
             // With no client found, the Play button installs.
             if (clientDir != null) Play(); else Install();
         }
+    }
+
+    // Mono's Process.Start(url) can't open a URL on Unix, so xdg-open is called there.
+    static void Browse(string u)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", u); else Process.Start(u);
     }
 
     // Point the game at the Fentatra realm.
@@ -378,7 +384,7 @@ class FentatraInstaller : Form
         using (var w = Web()) m = w.DownloadString(ManifestUrl + "?t=" + DateTime.UtcNow.Ticks);
         // The trailing separator makes the StartsWith check below reject sibling folders that
         // share the prefix.
-        string root = Path.GetFullPath(dir) + "\\";
+        string root = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;
         var lines = m.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         for (int i = 0; i < lines.Length; i++)
         {
@@ -391,7 +397,7 @@ class FentatraInstaller : Form
             // DownloadBase.
             if (!rel.StartsWith("Data/") && !rel.StartsWith("Interface/AddOns/")) continue;
             if (!url.StartsWith(DownloadBase)) continue;
-            string path = Path.GetFullPath(Path.Combine(dir, rel.Replace('/', '\\')));
+            string path = Path.GetFullPath(Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!path.StartsWith(root)) continue;       // must stay inside the game folder
             // The manifest hash is lowercased above to match Sha's lowercase hex. Files that
             // already match are left alone.
@@ -506,16 +512,17 @@ class FentatraInstaller : Form
             int i = 0, n = zip.Entries.Count;
             // The trailing separator stops a sibling folder such as "Game2" from passing the
             // prefix check for "Game".
-            string root = Path.GetFullPath(dir) + "\\";
+            string root = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;
+            string top = "World of Warcraft" + Path.DirectorySeparatorChar;
             foreach (var e in zip.Entries)
             {
                 var name = e.FullName.Replace('/', Path.DirectorySeparatorChar);
                 // Strips a top-level "World of Warcraft" folder so its contents land directly in
                 // the install folder.
-                if (name.StartsWith("World of Warcraft\\")) name = name.Substring("World of Warcraft\\".Length);
+                if (name.StartsWith(top)) name = name.Substring(top.Length);
                 // Directory entries end with a separator and are skipped. Folders are created only
                 // as parents of files.
-                if (name.Length > 0 && !name.EndsWith("\\"))
+                if (name.Length > 0 && !name.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     string to = Path.GetFullPath(Path.Combine(dir, name));
                     if (!to.StartsWith(root)) continue;      // must stay inside the install folder
