@@ -22,7 +22,7 @@ public class LauncherTests : IDisposable
     static readonly string Run = Environment.GetEnvironmentVariable("STUB_RUN");
     static readonly string Web = Path.Combine(Environment.GetEnvironmentVariable("WEBROOT"), "downloads");
     static readonly string Stub = Environment.GetEnvironmentVariable("STUB_CLIENT");
-    // Three levels below /tmp, out of ScanForClient's reach.
+    // Three levels below /, out of ScanForClient's reach.
     readonly string tmp = Path.Combine(Path.GetTempPath(), "launcher-tests", Guid.NewGuid().ToString("N"));
     readonly object saved;
     readonly List<Form> forms = new List<Form>();
@@ -99,7 +99,7 @@ public class LauncherTests : IDisposable
         File.WriteAllText(Path.Combine(Web, "wotlk-patch-manifest.txt"), string.Join("\n", lines));
     }
 
-    // A copy of the stand-in client.
+    // A copy of the stand-in client, in tmp unless name is a full path.
     string Client(string name = "client")
     {
         var c = Path.Combine(tmp, name);
@@ -134,8 +134,16 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void FindClient_ChecksBuildAndReadsSaved()
+    public void FindClient_ScansOrReadsSavedAndChecksBuild()
     {
+        var home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "launcher-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var found = Client(Path.Combine(home, "client"));   // two levels below home, as deep as the scan looks
+            using (var f = New()) Assert.Equal(found, Get(f, "clientDir"));
+            using (var k = Registry.CurrentUser.OpenSubKey(Key)) Assert.Equal(found, k.GetValue("ClientDir"));
+        }
+        finally { Directory.Delete(home, true); }
         var c = Client();
         Assert.True((bool)Call(null, "IsClient9056", c));
         var other = Path.Combine(tmp, "other");
