@@ -263,7 +263,7 @@ public class LauncherTests : IDisposable
             "Data/same.MPQ|" + Sha("same") + "|https://gamerealm.example/downloads/t/missing",
             "WTF/x.wtf|" + Sha("A") + "|" + url,
             "Data/b.MPQ|" + Sha("A") + "|https://elsewhere.example/downloads/t/a",
-            "Data/../../escaped.txt|" + Sha("A") + "|" + url);
+            "Data/../../client2/x.MPQ|" + Sha("A") + "|" + url);   // a sibling folder that shares the prefix
         using (var f = New()) Call(f, "UpdatePatches", c);
         Assert.Equal("A", File.ReadAllText(Path.Combine(c, "Data", "a.MPQ")));
         Assert.Equal("A", File.ReadAllText(Path.Combine(c, "Interface", "AddOns", "X", "x.lua")));
@@ -271,7 +271,7 @@ public class LauncherTests : IDisposable
         Assert.False(File.Exists(Path.Combine(c, "Data", "short")));
         Assert.False(Directory.Exists(Path.Combine(c, "WTF")));
         Assert.False(File.Exists(Path.Combine(c, "Data", "b.MPQ")));
-        Assert.False(File.Exists(Path.Combine(tmp, "escaped.txt")));
+        Assert.False(Directory.Exists(Path.Combine(tmp, "client2")));
         Assert.Empty(Directory.GetFiles(c, "*.download", SearchOption.AllDirectories));
     }
 
@@ -324,7 +324,6 @@ public class LauncherTests : IDisposable
         using (var p = Process.Start(wow, "30"))
         using (var f = New())
         {
-            Set(f, "clientDir", Client());
             Call(f, "Play");
             p.Kill();
             Assert.Equal("World of Warcraft is already running. Close it, then press Play.", Get(f, "statusText"));
