@@ -64,8 +64,10 @@ class FentatraInstaller : Form
 
     static Image Res(string n)
     {
-        // The name must match the embedded resource name exactly.
-        using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(n)) return Image.FromStream(s);
+        // The name must match the embedded resource name exactly. GDI+ reads an image from its
+        // stream for as long as the image lives, so a copy is kept and the stream can close.
+        using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(n))
+        using (var i = Image.FromStream(s)) return new Bitmap(i);
     }
 
     FentatraInstaller()
@@ -110,9 +112,9 @@ class FentatraInstaller : Form
     string FindClient()
     {
         var d = AppDomain.CurrentDomain.BaseDirectory;
-        // BaseDirectory ends with a separator, so it is trimmed. The registry value is returned as
-        // stored.
-        if (File.Exists(Path.Combine(d, "Wow.exe"))) return d.TrimEnd(Path.DirectorySeparatorChar);
+        // BaseDirectory ends with a separator, so it is trimmed, but not from a drive root. The
+        // registry value is returned as stored.
+        if (File.Exists(Path.Combine(d, "Wow.exe"))) return d == Path.GetPathRoot(d) ? d : d.TrimEnd(Path.DirectorySeparatorChar);
         try
         {
             using (var k = Registry.CurrentUser.OpenSubKey(RegKey))
@@ -167,7 +169,7 @@ class FentatraInstaller : Form
             if (string.IsNullOrEmpty(p) || !Directory.Exists(p)) continue;
             try
             {
-                if (IsClient9056(p)) return p.TrimEnd('\\');
+                if (IsClient9056(p)) return p == Path.GetPathRoot(p) ? p : p.TrimEnd('\\');
                 foreach (var sub in Directory.GetDirectories(p))
                 {
                     if (IsClient9056(sub)) return sub;
@@ -578,9 +580,10 @@ class FentatraInstaller : Form
             if (progress >= 0)
             {
                 var pr = new Rectangle(24, 346, W - 48, 16);
-                g.FillRectangle(new SolidBrush(Color.FromArgb(90, 40, 20, 0)), pr);
+                using (var back = new SolidBrush(Color.FromArgb(90, 40, 20, 0))) g.FillRectangle(back, pr);
                 // For example 590 px wide at 500 fills 295 px.
-                g.FillRectangle(new SolidBrush(Color.FromArgb(200, 160, 40, 16)), pr.X, pr.Y, pr.Width * progress / 1000, pr.Height);
+                using (var fill = new SolidBrush(Color.FromArgb(200, 160, 40, 16)))
+                    g.FillRectangle(fill, pr.X, pr.Y, pr.Width * progress / 1000, pr.Height);
                 g.DrawRectangle(rule, pr);
             }
             if (statusText != "") g.DrawString(statusText, fSm, gb, new RectangleF(24, 368, W - 48, 28));
