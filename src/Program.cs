@@ -41,7 +41,7 @@ class FentatraInstaller : Form
     string hover = "";
     Rectangle bOpt = new Rectangle(14, 433, 107, 27);
     Rectangle bSup = new Rectangle(128, 433, 110, 27);
-    Rectangle bTest = new Rectangle(246, 433, 106, 27);
+    Rectangle bWeb = new Rectangle(246, 433, 106, 27);
     Rectangle bPlay = new Rectangle(527, 407, 105, 61);
     Font fH1 = new Font("Georgia", 17, FontStyle.Bold);
     Font fH2 = new Font("Georgia", 11, FontStyle.Bold);
@@ -105,7 +105,7 @@ class FentatraInstaller : Form
         if (bPlay.Contains(p)) return "play";
         if (bOpt.Contains(p)) return "opt";
         if (bSup.Contains(p)) return "sup";
-        if (bTest.Contains(p)) return "web";
+        if (bWeb.Contains(p)) return "web";
         return "";
     }
 
@@ -590,14 +590,14 @@ class FentatraInstaller : Form
         }
         Dim(g, bOpt, "opt");
         Dim(g, bSup, "sup");
-        Dim(g, bTest, "web");
+        Dim(g, bWeb, "web");
         Dim(g, bPlay, "play");
         // dark backing behind the website link so it reads as a link
         using (var under = new SolidBrush(Color.FromArgb(12, 18, 28)))
-            g.FillRectangle(under, bTest.X + 6, bTest.Y + 5, bTest.Width - 12, bTest.Height - 10);
+            g.FillRectangle(under, bWeb.X + 6, bWeb.Y + 5, bWeb.Width - 12, bWeb.Height - 10);
         using (var gb = new SolidBrush(gold))
         using (var lf = new Font("Georgia", 9.5f, FontStyle.Bold))
-            g.DrawString("Website", lf, gb, bTest, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+            g.DrawString("Website", lf, gb, bWeb, new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
         if (clientDir == null)
         {
             using (var under = new SolidBrush(Color.FromArgb(17, 26, 32)))
