@@ -540,7 +540,7 @@ class FentatraInstaller : Form
         File.Delete(part);
     }
 
-    void Dim(Graphics g, Rectangle r, string key)
+    void Highlight(Graphics g, Rectangle r, string key)
     {
         if (hover == key)
             using (var b = new SolidBrush(Color.FromArgb(50, 255, 220, 120)))
@@ -588,10 +588,10 @@ class FentatraInstaller : Form
             }
             if (statusText != "") g.DrawString(statusText, fSm, gb, new RectangleF(24, 368, W - 48, 28));
         }
-        Dim(g, bOpt, "opt");
-        Dim(g, bSup, "sup");
-        Dim(g, bWeb, "web");
-        Dim(g, bPlay, "play");
+        Highlight(g, bOpt, "opt");
+        Highlight(g, bSup, "sup");
+        Highlight(g, bWeb, "web");
+        Highlight(g, bPlay, "play");
         // dark backing behind the website link so it reads as a link
         using (var under = new SolidBrush(Color.FromArgb(12, 18, 28)))
             g.FillRectangle(under, bWeb.X + 6, bWeb.Y + 5, bWeb.Width - 12, bWeb.Height - 10);
