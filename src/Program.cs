@@ -158,8 +158,7 @@ class FentatraInstaller : Form
         try { roots.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")); } catch { }
         try
         {
-            var drives = DriveInfo.GetDrives();
-            foreach (var di in drives)
+            foreach (var di in DriveInfo.GetDrives())
                 if (di.DriveType == DriveType.Fixed && di.IsReady) roots.Add(di.RootDirectory.FullName);
         }
         catch { }
