@@ -502,11 +502,7 @@ class FentatraInstaller : Form
             }
         }
         Tick("Verifying download...", 1000);
-        string got;
-        using (var fs = File.OpenRead(part))
-        using (var sha = SHA256.Create())
-            got = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLower();
-        if (got != ZipSha)
+        if (Sha(part) != ZipSha)
             { File.Delete(part); throw new Exception("download was corrupted and removed"); }
         using (var zip = ZipFile.OpenRead(part))
         {
