@@ -338,7 +338,7 @@ class FentatraInstaller : Form
             }
             // Missing keys are appended. The file is written with CRLF line endings and a final
             // newline.
-            File.WriteAllText(cfg, string.Join("\r\n", lines.ToArray()) + "\r\n");
+            File.WriteAllText(cfg, string.Join("\r\n", lines) + "\r\n");
         }
         catch { }
     }
